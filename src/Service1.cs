@@ -10,6 +10,19 @@ using X2Sdk;
 
 namespace AllaLix
 {
+    public class Service1 : ServiceBase
+    {
+        public Service1()
+        {
+            ServiceName = "AllaLix";
+        }
+
+        protected override void OnStart(string[] args)
+        {
+            new WebSocket(System.Configuration.ConfigurationManager.AppSettings["guid"]).Run();
+        }
+    }
+
     internal class WebSocket
     {
         string Guid = "";
@@ -24,7 +37,7 @@ namespace AllaLix
 
         public async void Run()
         {
-            var socket = new SocketIOClient.SocketIO("https://ralnovo-eqhub2.example");
+            var socket = new SocketIOClient.SocketIO(System.Configuration.ConfigurationManager.AppSettings["hubUrl"]);
             Console.WriteLine("HERE");
 
             socket.On("hi", data =>

@@ -137,7 +137,7 @@ namespace AllaLix.BeamChecker
                         m.serial = myReader.GetValue(6).ToString();
                         m.vendor = myReader.GetValue(8).ToString();
                         m.model = myReader.GetValue(9).ToString();
-                        roomId = ConvertValueToInt(myReader.GetValue(3).ToString());
+                        roomId = ConvertValueToInt(myReader.GetValue(4).ToString());
                         firstTime = true;
                     }
 
@@ -304,7 +304,7 @@ namespace AllaLix.BeamChecker
                         m.serial = myReader.GetValue(6).ToString();
                         m.vendor = myReader.GetValue(8).ToString();
                         m.model = myReader.GetValue(9).ToString();
-                        roomId = ConvertValueToInt(myReader.GetValue(3).ToString());
+                        roomId = ConvertValueToInt(myReader.GetValue(4).ToString());
                         firstTime = true;
                     }
 

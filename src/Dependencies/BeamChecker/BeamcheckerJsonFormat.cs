@@ -191,5 +191,19 @@ namespace AllaLix.BeamChecker
         public int value { get; set; }
     }
 
+    public class ActionLevels
+    {
+        public int one { get; set; }
+        public int two { get; set; }
+        public int three { get; set; }
+        public int four { get; set; }
+        public int five { get; set; }
+        public int six { get; set; }
+        public int seven { get; set; }
+        public int eight { get; set; }
+        public int nine { get; set; }
+        public int ten { get; set; }
+    }
+
     
 }

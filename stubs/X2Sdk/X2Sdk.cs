@@ -53,15 +53,20 @@ namespace X2Sdk.Connections
 
         public event Action<UsbSdkConnection> ConnectionAvailable;
 
-        public List<UsbSdkConnection> AvailableConnections { get; private set; }
+        // The meter is plugged in while its recording file is there
+        public List<UsbSdkConnection> AvailableConnections
+        {
+            get { return meter != null && File.Exists(meter.RecordingFile) ? new List<UsbSdkConnection> { meter } : new List<UsbSdkConnection>(); }
+        }
+
+        private readonly UsbSdkConnection meter;
 
         private UsbConnectionManager()
         {
-            AvailableConnections = new List<UsbSdkConnection>();
             string recording = Environment.GetEnvironmentVariable("X2_SESSIONS");
-            if (!string.IsNullOrEmpty(recording) && File.Exists(recording))
+            if (!string.IsNullOrEmpty(recording))
             {
-                AvailableConnections.Add(new UsbSdkConnection(recording));
+                meter = new UsbSdkConnection(recording);
             }
         }
     }

@@ -212,13 +212,19 @@ namespace AllaLix.Tests
         {
             int space = line.IndexOf(' ');
             if (space < 0 || line.Length == space + 1 || line[space + 1] != '{') return null;
-            return new Answer { Name = line.Substring(0, space), Data = JObject.Parse(line.Substring(space + 1)) };
+            return new Answer { Name = line.Substring(0, space), Data = (JObject)ParseJson(line.Substring(space + 1)) };
         }
 
         public string Error { get { return (string)Data["error"]; } }
 
         // The results, which the program sends as a JSON string
-        public JToken Results { get { return JToken.Parse((string)Data["results"]); } }
+        public JToken Results { get { return ParseJson((string)Data["results"]); } }
+
+        // Dates stay as the program wrote them
+        public static JToken ParseJson(string json)
+        {
+            return JsonConvert.DeserializeObject<JToken>(json, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
+        }
     }
 
     [CollectionDefinition("service")]

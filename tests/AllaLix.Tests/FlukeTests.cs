@@ -20,7 +20,7 @@ namespace AllaLix.Tests
 
         private Process StartFluke(int port, string reading)
         {
-            string link = Path.Combine(service.Work, "COM" + port);
+            string link = Path.Combine(service.App, "COM" + port);
             File.Delete(link); // left by the one before, which was killed
             var socat = service.Start("socat", "pty,link=" + link + ",raw,echo=0 EXEC:'node " + Path.Combine(ServiceFixture.Root, "stubs", "fluke", "fluke.js") + " " + reading + "'", null);
             for (int i = 0; i < 100 && !File.Exists(link); i++) Thread.Sleep(50);

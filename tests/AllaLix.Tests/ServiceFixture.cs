@@ -23,6 +23,7 @@ namespace AllaLix.Tests
         public static readonly string Root = FindRoot();
         public readonly string Work = Path.Combine(Path.GetTempPath(), "allalix-tests-" + System.Guid.NewGuid().ToString("N").Substring(0, 8));
         public readonly int HubPort = FreePort(), SqlPort = FreePort();
+        public string App { get { return Path.Combine(Work, "app"); } } // the program, and its working folder
         public readonly string FirebirdPassword = Environment.GetEnvironmentVariable("FIREBIRD_PASSWORD") ?? "masterkey";
 
         private readonly List<string> lines = new List<string>();
@@ -50,12 +51,12 @@ namespace AllaLix.Tests
             Start("mono", Quote(Path.Combine(Root, "stubs", "sqlserver", "bin", "Debug", "net48", "SqlServerStub.exe")) + " " + Quote(Path.Combine(Work, "catalogs")) + " " + SqlPort, null);
 
             // The program, as built, with its settings pointed at the hub stand-in
-            string app = Path.Combine(Work, "app");
+            string app = App;
             Run("cp", "-r " + Quote(Path.Combine(Root, "src", "bin", "Debug", "net48")) + " " + Quote(app));
             string config = Path.Combine(app, "AllaLix.exe.config");
             string settings = Regex.Replace(File.ReadAllText(config), "key=\"hubUrl\" value=\"[^\"]*\"", "key=\"hubUrl\" value=\"http://127.0.0.1:" + HubPort + "\"");
             File.WriteAllText(config, Regex.Replace(settings, "key=\"guid\" value=\"[^\"]*\"", "key=\"guid\" value=\"" + Guid + "\""));
-            Start("mono-service", "--no-daemon -l:" + Quote(Path.Combine(Work, "service.lock")) + " -d:" + Quote(Work) + " " + Quote(Path.Combine(app, "AllaLix.exe")),
+            Start("mono-service", "--no-daemon -l:" + Quote(Path.Combine(Work, "service.lock")) + " -d:" + Quote(app + "/") + " " + Quote(Path.Combine(app, "AllaLix.exe")),
                 new Dictionary<string, string> { { "X2_SESSIONS", Path.Combine(Work, "x2-sessions.json") } });
             WaitFor(l => l.StartsWith("ehVersion"), 60);
 

@@ -24,7 +24,7 @@ namespace AllaLix.Tests
         public void CheckPIPSProConnectionConnectsToTheServer()
         {
             Assert.Equal("EhCheckPIPSProConnection", service.Send("CheckPIPSProConnection", Server(service.SqlPort), "EhCheckPIPSProConnection").Name);
-            var refused = service.Send("CheckPIPSProConnection", Server(service.HubPort + 1), "EhCheckPIPSProConnection", 90);
+            var refused = service.Send("CheckPIPSProConnection", Server(1), "EhCheckPIPSProConnection", 90);
             Assert.StartsWith("Unable to connect to PIPSpro database (", refused.Error);
         }
 

@@ -87,7 +87,6 @@ namespace X2Sdk.Models
 
     public class NamedString
     {
-        public string Name { get; set; }
         public string Text { get; set; }
     }
 
@@ -101,7 +100,7 @@ namespace X2Sdk.Models
 
         public object this[string name]
         {
-            get { return Values.ContainsKey(name) ? new NamedString { Name = name, Text = Values[name] } : null; }
+            get { return Values.ContainsKey(name) ? new NamedString { Text = Values[name] } : null; }
         }
     }
 
@@ -136,7 +135,6 @@ namespace X2Sdk.Devices
     public class BaseUnit
     {
         private readonly List<MeasurementSession> sessions;
-        private Action<Measurement> measurementReceived;
 
         public Identity Identity { get; private set; }
         public Firmware Firmware { get; private set; }
@@ -150,13 +148,12 @@ namespace X2Sdk.Devices
         {
             add
             {
-                measurementReceived += value;
                 foreach (var measurement in sessions.SelectMany(s => s.Recorded).Where(m => m.Type == MeasurementType.SessionFinished))
                 {
                     value(measurement);
                 }
             }
-            remove { measurementReceived -= value; }
+            remove { }
         }
 
         public BaseUnit(Connections.UsbSdkConnection connection)

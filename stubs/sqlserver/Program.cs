@@ -38,7 +38,7 @@ namespace SqlServerStub
     class Session
     {
         const byte TabularResult = 0x04, SqlBatch = 0x01, Rpc = 0x03, Attention = 0x06, Login7 = 0x10, PreLogin = 0x12;
-        const byte IntN = 0x26, BitN = 0x68, FltN = 0x6D, DateTimeN = 0x6F, NVarChar = 0xE7, BigVarChar = 0xA7, NChar = 0xEF, BigChar = 0xAF;
+        const byte IntN = 0x26, BitN = 0x68, FltN = 0x6D, DateTimeN = 0x6F, NVarChar = 0xE7;
         static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
         static readonly DateTime SqlEpoch = new DateTime(1900, 1, 1);
 
@@ -215,7 +215,7 @@ namespace SqlServerStub
             byte type = m[pos++];
             switch (type)
             {
-                case NVarChar: case BigVarChar: case NChar: case BigChar:
+                case NVarChar:
                 {
                     ushort maxLength = BitConverter.ToUInt16(m, pos);
                     pos += 2 + 5;
@@ -242,9 +242,7 @@ namespace SqlServerStub
                         bytes.Write(m, pos, length);
                         pos += length;
                     }
-                    byte[] text = bytes.ToArray();
-                    bool unicode = type == NVarChar || type == NChar;
-                    return unicode ? Encoding.Unicode.GetString(text) : Encoding.UTF8.GetString(text);
+                    return Encoding.Unicode.GetString(bytes.ToArray());
                 }
                 case IntN: case BitN: case FltN: case DateTimeN:
                 {
@@ -254,12 +252,9 @@ namespace SqlServerStub
                     pos += length;
                     if (length == 0) return null;
                     if (type == BitN) return m[start] != 0;
-                    if (type == FltN) return length == 4 ? BitConverter.ToSingle(m, start) : BitConverter.ToDouble(m, start);
-                    if (type == IntN)
-                        return length == 1 ? m[start] : length == 2 ? BitConverter.ToInt16(m, start) : length == 4 ? BitConverter.ToInt32(m, start) : (object)BitConverter.ToInt64(m, start);
-                    DateTime date = length == 4
-                        ? SqlEpoch.AddDays(BitConverter.ToUInt16(m, start)).AddMinutes(BitConverter.ToUInt16(m, start + 2))
-                        : SqlEpoch.AddDays(BitConverter.ToInt32(m, start)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(m, start + 4) * 10 / 3.0));
+                    if (type == FltN) return BitConverter.ToDouble(m, start);
+                    if (type == IntN) return length == 4 ? BitConverter.ToInt32(m, start) : (object)BitConverter.ToInt64(m, start);
+                    DateTime date = SqlEpoch.AddDays(BitConverter.ToInt32(m, start)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(m, start + 4) * 10 / 3.0));
                     return date.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
                 }
                 default:

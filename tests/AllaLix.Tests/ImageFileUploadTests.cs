@@ -148,20 +148,34 @@ namespace AllaLix.Tests
         [Fact]
         public void ImageFileUploadCalledFromTheAPISendsTheFileListAndStartsEachSeriesOnItsLastFile()
         {
-            string dicom = Folder("api");
+            string dicom = Folder("api"), pdf = Folder("api-pdf");
             WriteDicom(Path.Combine(dicom, "1.dcm"), "1.2.826.2.1", "RTIMAGE");
             WriteDicom(Path.Combine(dicom, "2.dcm"), "1.2.826.2.2", "RTIMAGE");
-            var command = Upload(Filter(1, "dicom", dicom, "*.dcm"));
+            File.WriteAllText(Path.Combine(pdf, "api.pdf"), "%PDF-1.4 api");
+            var command = Upload(Filter(1, "dicom", dicom, "*.dcm"), Filter(2, "pdf", pdf, "*.pdf"));
             command.Remove("uploadButtonId");
             command["calledFromAPI"] = true;
+            command["reportId"] = 77;
+            command["scheduleId"] = "sch-5";
+            command["equipmentId"] = 12;
             var answer = service.Send("ImageFileUpload", command, "EhImageFileUploadSendSerializedFiles");
             var files = answer.Results;
-            Assert.Equal(new[] { "1.dcm", "2.dcm" }, files.Select(f => (string)f["filename"]).OrderBy(n => n));
+            Assert.Equal(new[] { "1.dcm", "2.dcm", "api.pdf" }, files.Select(f => (string)f["filename"]).OrderBy(n => n));
             Assert.All(files, f => Assert.Null((string)f["filedata"]));
 
             string socket = (string)answer.Data["socket"];
             var start = service.Answers(socket, "EhImageFileUploadStartProcessing", 1)[0];
-            var posts = Posts((string)start.Data["seriesGuids"][0]).Select(Body).ToList();
+            Assert.Equal("77", start.Data["reportId"].ToString(Newtonsoft.Json.Formatting.None));
+            Assert.Equal("\"sch-5\"", start.Data["scheduleId"].ToString(Newtonsoft.Json.Formatting.None));
+            Assert.Equal("12", start.Data["equipmentId"].ToString(Newtonsoft.Json.Formatting.None));
+
+            // One count per series: the two DICOM files, then the PDF
+            var series = start.Data["seriesGuids"].Select(g => (string)g).ToList();
+            var counts = answer.Data["seriesFileCount"].Select(c => new { guid = (string)c["seriesGuid"], count = (int)c["fileCount"], size = (decimal)c["seriesSize"] });
+            Assert.Equal(new[] {
+                new { guid = series[0], count = 2, size = (decimal)(new FileInfo(Path.Combine(dicom, "1.dcm")).Length + new FileInfo(Path.Combine(dicom, "2.dcm")).Length) },
+                new { guid = series[1], count = 1, size = (decimal)new FileInfo(Path.Combine(pdf, "api.pdf")).Length } }, counts);
+            var posts = Posts(series[0]).Select(Body).ToList();
             Assert.Equal(new[] { "False", "True" }, posts.Select(p => (string)p["startProcessing"]));
             Assert.DoesNotContain(service.Lines, l => l.StartsWith("EhImageFileUploadSendTags") && l.Contains(socket));
         }

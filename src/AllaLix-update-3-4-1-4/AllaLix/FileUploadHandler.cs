@@ -483,15 +483,15 @@ namespace AllaLix
             {
                 if (jsonData.ContainsKey("reportId"))
                 {
-                    jsonAnswerStartProcessing["reportId"] = jsonData["reportId"];
+                    jsonAnswerStartProcessing["reportId"] = jsonData["reportId"].ToObject<object>();
                 }
                 if (jsonData.ContainsKey("scheduleId"))
                 {
-                    jsonAnswerStartProcessing["scheduleId"] = jsonData["scheduleId"];
+                    jsonAnswerStartProcessing["scheduleId"] = jsonData["scheduleId"].ToObject<object>();
                 }
                 if (jsonData.ContainsKey("equipmentId"))
                 {
-                    jsonAnswerStartProcessing["equipmentId"] = jsonData["equipmentId"];
+                    jsonAnswerStartProcessing["equipmentId"] = jsonData["equipmentId"].ToObject<object>();
                 }
                 jsonAnswerStartProcessing["seriesGuids"] = seriesGuids;
                 jsonAnswerStartProcessing["equipmentIds"] = equipmentIds;
@@ -608,8 +608,8 @@ namespace AllaLix
 
     public class seriesFileCount
     {
-        public string seriesGuid;
-        public int fileCount;
-        public decimal seriesSize;
+        public string seriesGuid { get; set; }
+        public int fileCount { get; set; }
+        public decimal seriesSize { get; set; }
     }
 }

@@ -19,7 +19,8 @@ namespace AllaLix
 
         protected override void OnStart(string[] args)
         {
-            new WebSocket(System.Configuration.ConfigurationManager.AppSettings["guid"]).Run();
+            // Run returns when it first waits for the hub; a start that failed before (a missing or bad hubUrl) fails here
+            new WebSocket(System.Configuration.ConfigurationManager.AppSettings["guid"]).Run().Wait(0);
         }
     }
 
@@ -35,7 +36,7 @@ namespace AllaLix
             Guid = guid;
         }
 
-        public async void Run()
+        public async System.Threading.Tasks.Task Run()
         {
             var socket = new SocketIOClient.SocketIO(System.Configuration.ConfigurationManager.AppSettings["hubUrl"]);
             Console.WriteLine("HERE");
@@ -69,7 +70,6 @@ namespace AllaLix
               Console.WriteLine("OnReconnectError: Unable to connect");
               WriteToLog("Unable to connect to web service", e.ToString());
           };
-            await socket.ConnectAsync();
 
             /**********************************************************
             *                                                         *
@@ -497,6 +497,8 @@ namespace AllaLix
 
             });
 
+            // Connect once every command has its handler, so that none sent right after the connection is lost
+            await socket.ConnectAsync();
 
         }
 
@@ -508,7 +510,7 @@ namespace AllaLix
                 {
                     string timestamp = "[" + DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ") + "] ";
                     sb.AppendLine(timestamp + msg + "." + exception);
-                    System.IO.File.WriteAllText(ProjectFilePath + "log.txt", sb.ToString());
+                    System.IO.File.AppendAllText(ProjectFilePath + "log.txt", sb.ToString());
                     sb.Clear();
                     this.hasLogged = true;
                 }

@@ -42,6 +42,8 @@ namespace AllaLix.PIPSpro
             {
                 linacID = -1;
                 Console.WriteLine("Error: Unable to get linac ID for PIPSpro query " + room);
+                sendError("Unable to get linac ID for PIPSpro query " + room, "");
+                return;
             }
 
             DateTime unixEpoch = new DateTime(1970, 01, 01, 0, 0, 0);
@@ -126,7 +128,7 @@ namespace AllaLix.PIPSpro
               
      
                 sb.AppendLine(strTime + msg + "." + exception);
-                File.WriteAllText(ProjectFilePath + "log.txt", sb.ToString());
+                File.AppendAllText(ProjectFilePath + "log.txt", sb.ToString());
 
 
                 sb.Clear();

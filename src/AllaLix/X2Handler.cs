@@ -31,8 +31,10 @@ namespace AllaLix
             jsonAnswer["socket"] = socketId;
 
             // Check X2 connection //
+            usbConnManager.ConnectionAvailable -= UsbConnectionManager_ConnectionAvailable;
             usbConnManager.ConnectionAvailable += UsbConnectionManager_ConnectionAvailable;
-            usbConnManager.ConnectionAvailable -= UsbConnectionManager_ConnectionUnavailable;
+            usbConnManager.ConnectionUnavailable -= UsbConnectionManager_ConnectionUnavailable;
+            usbConnManager.ConnectionUnavailable += UsbConnectionManager_ConnectionUnavailable;
 
             if (usbConnManager.AvailableConnections.Count > 0)
             {
@@ -49,24 +51,24 @@ namespace AllaLix
                         socket.EmitAsync("appError", jsonAnswer);
                         return;
                     }
+                }
 
-                    BaseUnitObject = new BaseUnit(usbConnManager.AvailableConnections[0]);
-                    // measurementReceived action registration
-                    BaseUnitObject.MeasurementReceived += BaseUnit_MeasurementReceived;
+                BaseUnitObject = new BaseUnit(usbConnManager.AvailableConnections[0]);
+                // measurementReceived action registration
+                BaseUnitObject.MeasurementReceived += BaseUnit_MeasurementReceived;
 
-                    // Attach BaseUnit event handlers.
-                    BaseUnitObject.SensorConnected += BaseUnit_SensorConnected;
-                    BaseUnitObject.SensorDisconnected += BaseUnit_SensorDisconnected;
-                    Console.WriteLine("USB connection open with Raysafe X2 Meter");
+                // Attach BaseUnit event handlers.
+                BaseUnitObject.SensorConnected += BaseUnit_SensorConnected;
+                BaseUnitObject.SensorDisconnected += BaseUnit_SensorDisconnected;
+                Console.WriteLine("USB connection open with Raysafe X2 Meter");
 
-                    while (true)
-                    {
-                        // Keep pumping messages so that the X2 SDK events are delivered.
-                        // Never use while(true) without any delay, this would force the
-                        // loop to use 100% of the cpu power.
-                        System.Windows.Forms.Application.DoEvents();
-                        Thread.Sleep(100);
-                    }
+                while (true)
+                {
+                    // Keep pumping messages so that the X2 SDK events are delivered.
+                    // Never use while(true) without any delay, this would force the
+                    // loop to use 100% of the cpu power.
+                    System.Windows.Forms.Application.DoEvents();
+                    Thread.Sleep(100);
                 }
             }
             else
@@ -91,6 +93,7 @@ namespace AllaLix
 
         public X2Handler(SocketIOClient.SocketIO socket, string socketId, string date)
         {
+            usbConnManager.ConnectionAvailable -= UsbConnectionManager_ConnectionAvailable;
             usbConnManager.ConnectionAvailable += UsbConnectionManager_ConnectionAvailable;
            
             if (usbConnManager.AvailableConnections.Count > 0)

@@ -136,6 +136,7 @@ namespace AllaLix
                     else
                     {
                         sendError("Did not find measurements from specified time/date", "");
+                        return;
                     }
                     Console.WriteLine("Finished getting data");
                 }   
@@ -206,7 +207,8 @@ namespace AllaLix
             WebSocket.EmitAsync("appError", jsonAnswer);
             sb.AppendLine(msg);
             sb.AppendLine(exception);
-            System.IO.File.WriteAllText(ProjectFilePath + "log.txt", sb.ToString());
+            System.IO.File.AppendAllText(ProjectFilePath + "log.txt", sb.ToString());
+            sb.Clear();
         }
     }
 }

@@ -71,9 +71,9 @@ namespace AllaLix
                             }
                         }                        
                     }
-                    catch(Exception)
+                    catch(Exception ex)
                     {    
-                        //do nothing   
+                        sendError("Error while reading MPC Import files of " + dir.Name + ".", ex.Message.ToString());
                     }
                 }
                 //serialize the final object
@@ -121,8 +121,8 @@ namespace AllaLix
             if (m.Success == true)
             {
 
-                string dateString = m.Value.Substring(1, m.Value.Length - 1);
-                bool parsed = DateTime.TryParseExact(dateString, "yyyy-MM-dd-HH-mm-ss",null, System.Globalization.DateTimeStyles.None, out DateTime dateTime);
+                string dateString = m.Value.Substring(1, m.Value.Length - 1).Replace("-", "");
+                bool parsed = DateTime.TryParseExact(dateString, "yyyyMMddHHmmss",null, System.Globalization.DateTimeStyles.None, out DateTime dateTime);
                 if (parsed)
                 {
                     return dateTime;

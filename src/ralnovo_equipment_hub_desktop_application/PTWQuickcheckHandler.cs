@@ -25,14 +25,15 @@ namespace AllaLix
         public void GetSettings(string fileWildcard, string quickcheckFolder, string variable)
         {
             jsonAnswer["variable"] = variable;            
-            DirectoryInfo di = new DirectoryInfo(quickcheckFolder);
-            DirectoryInfo masterFolder = new DirectoryInfo(di.FullName);
-            var fileList = masterFolder.EnumerateFiles(fileWildcard, SearchOption.TopDirectoryOnly);
 
             List<String> allTreatmentUnits = new List<String>();
             List<PTWQCVInvestigation.Room> allRooms = new List<PTWQCVInvestigation.Room>();
             try
             {   
+                DirectoryInfo di = new DirectoryInfo(quickcheckFolder);
+                DirectoryInfo masterFolder = new DirectoryInfo(di.FullName);
+                var fileList = masterFolder.EnumerateFiles(fileWildcard, SearchOption.TopDirectoryOnly);
+
                 foreach (var dataFile in fileList)
                 {
                     XDocument qc_trends = XDocument.Load(dataFile.FullName);

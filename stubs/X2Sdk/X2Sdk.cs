@@ -52,6 +52,7 @@ namespace X2Sdk.Connections
         public static UsbConnectionManager Instance { get; } = new UsbConnectionManager();
 
         public event Action<UsbSdkConnection> ConnectionAvailable;
+        public event Action<UsbSdkConnection> ConnectionUnavailable;
 
         // The meter is plugged in while its recording file is there
         public List<UsbSdkConnection> AvailableConnections

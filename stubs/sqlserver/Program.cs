@@ -2,8 +2,8 @@
 // that serves the SQL logins of Mono's SqlClient: PRELOGIN (encryption not supported), LOGIN7
 // (to a catalog that is a SQLite file <catalog>.db in its folder; any other catalog is refused),
 // SQL batches and sp_executesql RPCs. Statements run on the catalog through Mono.Data.Sqlite, with
-// what this program's T-SQL has and SQLite hasn't bridged: [catalog].[dbo]. and [dbo]. prefixes,
-// and 'MM/dd/yyyy HH:mm:ss' literals (datetimes are stored as 'yyyy-MM-dd HH:mm:ss' text).
+// what this program's T-SQL has and SQLite hasn't bridged: [catalog].[dbo]. and [dbo]. prefixes
+// (datetimes are stored as 'yyyy-MM-dd HH:mm:ss' text, as datetime parameters arrive).
 // Columns go back typed from their declared SQLite type; SQLite's errors as TDS ERROR tokens.
 // Usage: mono SqlServerStub.exe <folder of catalogs> <port>
 using System;
@@ -264,8 +264,7 @@ namespace SqlServerStub
 
         static string ToSqlite(string sql)
         {
-            sql = Regex.Replace(sql, @"(\[\w+\]\.)?\[dbo\]\.", "", RegexOptions.IgnoreCase);
-            return Regex.Replace(sql, @"'(\d{2})/(\d{2})/(\d{4}) (\d{2}:\d{2}:\d{2})'", "'$3-$1-$2 $4'");
+            return Regex.Replace(sql, @"(\[\w+\]\.)?\[dbo\]\.", "", RegexOptions.IgnoreCase);
         }
 
         void Execute(string sql, List<SqliteParameter> parameters, bool isRpc)

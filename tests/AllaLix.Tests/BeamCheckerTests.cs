@@ -74,7 +74,7 @@ namespace AllaLix.Tests
             var machines = Download(ServiceFixture.Day, true).Results["machines"];
             Assert.Equal(new[] { "10", "20" }, machines.Select(m => (string)m["roomId"]));
             var roomA = machines[0]["measurements"];
-            Assert.Equal(new[] { "2026-12-09T07:00:00Z", "2026-12-09T08:00:00Z", "2026-12-09T09:00:00Z" }, roomA.Select(m => (string)m["dateTime"]));
+            Assert.Equal(new[] { "2026-12-09T07:00:00Z", "2026-12-09T08:00:00Z", "2026-12-09T09:00:00Z", "2026-12-09T11:00:00Z" }, roomA.Select(m => (string)m["dateTime"]));
             var measurement = roomA[1];
             Assert.Equal(22.1, (double)measurement["temperature"]["value"]);
             Assert.Equal(761.2, (double)measurement["pressure"]["value"]);
@@ -113,6 +113,7 @@ namespace AllaLix.Tests
         public void DownloadDynamicQABCSendsDetectorValuesAndTenActionLevels()
         {
             var machines = DownloadDynamic("beamchecker.db");
+            Assert.Equal(new[] { "10", "20" }, machines.Select(m => (string)m["roomId"])); // room A measured again after room B
             var measurement = machines[0]["measurements"].First();
             Assert.Equal(101.5, (double)measurement["centerDetector"]["value"]);
             Assert.Equal(93.2, (double)measurement["bottomDetector"]["value"]);

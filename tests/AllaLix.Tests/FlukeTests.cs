@@ -20,9 +20,14 @@ namespace AllaLix.Tests
 
         private Process StartFluke(int port, string reading)
         {
+            return StartDevice(port, "EXEC:'node " + Path.Combine(ServiceFixture.Root, "stubs", "fluke", "fluke.js") + " " + reading + "'");
+        }
+
+        private Process StartDevice(int port, string device)
+        {
             string link = Path.Combine(service.App, "COM" + port);
             File.Delete(link); // left by the one before, which was killed
-            var socat = service.Start("socat", "pty,link=" + link + ",raw,echo=0 EXEC:'node " + Path.Combine(ServiceFixture.Root, "stubs", "fluke", "fluke.js") + " " + reading + "'", null);
+            var socat = service.Start("socat", "pty,link=" + link + ",raw,echo=0 " + device, null);
             for (int i = 0; i < 100 && !File.Exists(link); i++) Thread.Sleep(50);
             return socat;
         }
@@ -56,6 +61,18 @@ namespace AllaLix.Tests
                 ServiceFixture.Stop(fluke);
                 Assert.Equal(reading + "\r", (string)answer.Data["results"]);
             }
+        }
+
+        [Fact]
+        public void DownloadFlukeWithoutAReplyHoldsThePortForAWhileOnly()
+        {
+            var silent = StartDevice(34, "SYSTEM:'cat >/dev/null'");
+            service.Emit("DownloadFluke", new JObject { ["socket"] = "fluke-silent", ["serialPort"] = "34" });
+            service.WaitFor(line => line.StartsWith("appLog {\"socket\":\"fluke-silent\"") && line.Contains("waiting for answer"));
+            Assert.StartsWith("Error opening serial port Access to the port", Send("CheckFlukeConnection", 34, "EhCheckFlukeConnection").Error);
+            service.WaitFor(line => line.StartsWith("appLog {\"socket\":\"fluke-silent\"") && line.Contains("Serial port COM34 closed"));
+            Assert.Equal("EhCheckFlukeConnection", Send("CheckFlukeConnection", 34, "EhCheckFlukeConnection").Name);
+            ServiceFixture.Stop(silent);
         }
 
         [Fact]

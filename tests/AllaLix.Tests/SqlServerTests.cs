@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -53,6 +54,16 @@ namespace AllaLix.Tests
             Assert.Equal(0.32, (double)field["lightFieldCenterDisplacementY"]);
             Assert.Equal(new[] { "star_gantry.dcm standard gantry 0.9", "star_couch.dcm hybrid couch 0.7" },
                 results["starshotResult"].Select(s => s["imageName"] + " " + s["type"] + " " + s["angleType"] + " " + s["minDiameter"]));
+
+            // A room that is no linac ID answers an error; each error stays in the log
+            foreach (string room in new[] { "Linac 1", "Linac 2" })
+            {
+                query["room"] = room;
+                Assert.Equal("Unable to get linac ID for PIPSpro query " + room, service.Send("DownloadPIPSPro", query, "EhDownloadPIPSPro").Error);
+            }
+            string log = File.ReadAllText(service.App + "log.txt"); // beside the program's folder, under mono-service
+            Assert.Contains("Unable to get linac ID for PIPSpro query Linac 1", log);
+            Assert.Contains("Unable to get linac ID for PIPSpro query Linac 2", log);
         }
 
         private JObject DailyQA3(string catalog = "DQA3")
@@ -102,6 +113,7 @@ namespace AllaLix.Tests
             Assert.Equal("0", (string)templates[1]["limits"]["baseline"]["baselineMode"]);
             Assert.Equal(0.4, (double)templates[1]["limits"]["baseline"]["dose"]);
             Assert.Equal("No matching measurements found", Download("DownloadDailyQA3", "1796212800000", "photon").Error);
+            Assert.Equal("T3", (string)Download("DownloadDailyQA3", "1796731200000", "electron").Results["templateObjects"].Single()["beam_id"]); // at midnight
         }
 
         [Fact]

@@ -29,6 +29,10 @@ namespace AllaLix.Tests
             Assert.Equal(new[] { "S1-M1", "S2-M2", "S3-M1" }, results.Select(r => (string)r["measurements"].Single()["Id"]));
             Assert.Equal("RF-7711", (string)results[0]["metadata"][0]["serialNumber"]);
             Assert.Equal("BU-40123", (string)results[0]["identity"]["SerialNumber"]);
+
+            // Listening again, on the connection that is open by now
+            service.Emit("StartX2", new JObject { ["socket"] = "x2-listener-2" });
+            Assert.Equal(3, service.Answers("x2-listener-2", "EhX2SingleResults", 3).Count(a => a.Name == "EhX2SingleResults"));
         }
 
         [Fact]
@@ -53,7 +57,10 @@ namespace AllaLix.Tests
         [Fact]
         public void DownloadX2AnswersErrorsForAMinuteWithoutSessionAndForNoMeter()
         {
-            Assert.Equal("Did not find measurements from specified time/date", Download("2026-12-09 9:31").Error);
+            var notFound = Download("2026-12-09 9:31");
+            Assert.Equal("Did not find measurements from specified time/date", notFound.Error);
+            Download(""); // answered after anything more for the one before
+            Assert.DoesNotContain(service.Lines.Select(Answer.Parse), a => a != null && a.Name == "EhX2Results" && (string)a.Data["socket"] == (string)notFound.Data["socket"]);
 
             string recording = Path.Combine(service.Work, "x2-sessions.json");
             File.Move(recording, recording + ".unplugged");

@@ -25,6 +25,7 @@ namespace AllaLix
         }
         private string RxString = "";
         private string RxTemp = "";
+        private int RepliesAwaited = 1;
         private SerialPort portSerial = null;
         private Dictionary<string, object> jsonAnswer = new Dictionary<string, object>();
         private SocketIOClient.SocketIO WebSocket = null;
@@ -37,6 +38,7 @@ namespace AllaLix
             portSerial = new SerialPort();
             portSerial.BaudRate = 9600;
             portSerial.Handshake = Handshake.XOnXOff;
+            portSerial.Encoding = Encoding.GetEncoding(28591); // Latin-1: the Down button's "Ä" is one byte
             portSerial.DataReceived += portSerial_DataReceived;
             portSerial.PortName = SerialPort;
 
@@ -46,7 +48,7 @@ namespace AllaLix
             
                 portSerial.Open();
             }
-            catch (IOException ioex)
+            catch (Exception ioex) when (ioex is IOException || ioex is UnauthorizedAccessException)
             {
                 sendError("Error opening serial port " + ioex.Message, ioex.Message);
                 return false;
@@ -90,11 +92,15 @@ namespace AllaLix
         RxString = portSerial.ReadExisting();
         RxTemp += RxString;
         sendLog(RxTemp);
-        if (RxString.Contains("\r"))
+        // Each reply ends with a carriage return; the port closes once all that were asked for are in
+        if (RxString.Contains("\r") && RxTemp.Split('\r').Length > RepliesAwaited)
         {
             Console.WriteLine("Measurement data received from Tracker: " + RxTemp);
-            jsonAnswer["results"] = RxTemp;
-            this.WebSocket.EmitAsync("EhDownloadFluke", jsonAnswer);
+            lock (jsonAnswer)
+            {
+                jsonAnswer["results"] = RxTemp;
+                this.WebSocket.EmitAsync("EhDownloadFluke", jsonAnswer);
+            }
             RxTemp = "";
             close();
         }
@@ -163,6 +169,7 @@ namespace AllaLix
 
         private void InstrumentInfo()
         {
+            RepliesAwaited = 5;
             if (!SendMessage("R1\r", "Firmw. Revision Date")) return;
             if (!SendMessage("R2\r", "Instr. model number")) return;
             if (!SendMessage("R3\r", "Instr. serial number")) return;
@@ -245,6 +252,8 @@ namespace AllaLix
                     close();
                     break;
             }
+            // A reply that never comes (none ending with a carriage return) holds the port no longer than 5 s
+            System.Threading.Tasks.Task.Delay(5000).ContinueWith(t => close());
         }
 
         public void CheckConnection()
@@ -259,16 +268,22 @@ namespace AllaLix
         private void sendError(string msg, string exception)
         {
 
-            jsonAnswer["error"] = msg;
-            this.WebSocket.EmitAsync("appError", jsonAnswer);
-            WriteToLog(msg, exception);
+            lock (jsonAnswer)
+            {
+                jsonAnswer["error"] = msg;
+                this.WebSocket.EmitAsync("appError", jsonAnswer);
+                WriteToLog(msg, exception);
+            }
         }
 
         private void sendLog(string msg)
         {
-            jsonAnswer["log"] = msg;
-            this.WebSocket.EmitAsync("appLog", jsonAnswer);
-            WriteToLog(msg, "");
+            lock (jsonAnswer)
+            {
+                jsonAnswer["log"] = msg;
+                this.WebSocket.EmitAsync("appLog", jsonAnswer);
+                WriteToLog(msg, "");
+            }
         }
 
         private void WriteToLog(string msg, string exception)

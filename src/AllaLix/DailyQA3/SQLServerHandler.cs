@@ -207,11 +207,13 @@ namespace AllaLix.DailyQA3
                         " dqat.ABS_BASELINE_YSIZE, dqat.ABS_BASELINE_YSHIFT " +
                         " FROM DQA3_TREND dqat INNER JOIN DQA3_DATA dqad ON (dqat.DATA_KEY = dqad.DATA_KEY) " +
                         " INNER JOIN DQA3_TEMPLATE dqatpl ON (dqat.SET_KEY = dqatpl.SET_KEY) " +
-                        " WHERE dqat.DATETIME <= '" + end.ToString("MM/dd/yyyy") + " 23:59:59' " +
-                        "AND dqat.DATETIME >= '" + start.ToString("MM/dd/yyyy") + " 00:00:01' " +
+                        " WHERE dqat.DATETIME <= @EndDate " +
+                        "AND dqat.DATETIME >= @StartDate " +
                         " ORDER BY dqat.DATETIME DESC; ";
 
                     command = new SqlCommand(trendQuery, conn2);
+                    command.Parameters.Add(new SqlParameter("EndDate", end));
+                    command.Parameters.Add(new SqlParameter("StartDate", start));
                     bool foundRecords = false;
                     using (SqlDataReader reader = command.ExecuteReader())
                     {
@@ -447,11 +449,13 @@ namespace AllaLix.DailyQA3
                         " dqad.B1_COUNTS, dqad.B2_COUNTS, dqad.B3_COUNTS " +
                         " FROM DQA3_TREND dqat INNER JOIN DQA3_DATA dqad ON(dqat.DATA_KEY = dqad.DATA_KEY) " +
                         " INNER JOIN DQA3_TEMPLATE dqatpl ON(dqat.SET_KEY = dqatpl.SET_KEY) " +
-                        " WHERE dqat.DATETIME <= '" + end.ToString("MM/dd/yyyy") + " 23:59:59' " +
-                        "AND dqat.DATETIME >= '" + start.ToString("MM/dd/yyyy") + " 00:00:01' " +
+                        " WHERE dqat.DATETIME <= @EndDate " +
+                        "AND dqat.DATETIME >= @StartDate " +
                         " ORDER BY dqat.DATETIME DESC; ";
 
                     command = new SqlCommand(trendQuery, conn2);
+                    command.Parameters.Add(new SqlParameter("EndDate", end));
+                    command.Parameters.Add(new SqlParameter("StartDate", start));
                     bool foundRecords = false;
                     using (SqlDataReader reader = command.ExecuteReader())
                     {

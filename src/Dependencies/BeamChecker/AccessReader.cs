@@ -69,6 +69,7 @@ namespace AllaLix.BeamChecker
             catch (Exception ex)
             {
                 WriteToLog("There was a problem while querying the database", ex.ToString());
+                Connection.Close();
                 return "There was a problem while querying the database";
             }
 
@@ -102,7 +103,7 @@ namespace AllaLix.BeamChecker
             {
                 query += " AND MeasData.OMIT = False ";
             }
-            query += " ORDER BY BeamChecker.QABC_ID, MeasData.DATE_TIME ASC ";
+            query += " ORDER BY BeamChecker.QABC_ID, Room.ROOM_ID, MeasData.DATE_TIME ASC ";
 
             Machine m = null;
             OleDbConnection Connection = null;
@@ -211,6 +212,7 @@ namespace AllaLix.BeamChecker
             catch (Exception e)
             {
                 Error = e.Message;
+                Connection.Close();
             }
             return machines;
     }
@@ -280,7 +282,7 @@ namespace AllaLix.BeamChecker
                             + " WHERE BeamChecker.QABC_ID = ? "
                             + " AND MeasData.DATE_TIME >= '{0}' "
                             + " AND MeasData.DATE_TIME <= '{1}' "
-                            + " ORDER BY BeamChecker.QABC_ID, MeasData.DATE_TIME ";
+                            + " ORDER BY BeamChecker.QABC_ID, Room.ROOM_ID, MeasData.DATE_TIME ";
        
 
             Machine m = null;
@@ -376,6 +378,7 @@ namespace AllaLix.BeamChecker
             catch (Exception e)
             {
                 Error = e.Message;
+                Connection.Close();
             }
             return machines;
         }
@@ -447,7 +450,7 @@ namespace AllaLix.BeamChecker
                     myReader.NextResult();
                 }
 
-                if (lstRooms == null && myReader.HasRows == false)
+                if (lstRooms.Any() == false && myReader.HasRows == false)
                 {
                     Error = "No data found for given device in selected period";
                 }
@@ -462,6 +465,7 @@ namespace AllaLix.BeamChecker
             catch (Exception e)
             {
                 Error = e.Message;
+                Connection.Close();
             }
 
             return lstRooms;
@@ -536,7 +540,7 @@ namespace AllaLix.BeamChecker
                     myReader.NextResult();
                 }
 
-                if (lstRooms == null && myReader.HasRows == false)
+                if (lstRooms.Any() == false && myReader.HasRows == false)
                 {
                     Error = "No data found for given device in selected period";
                 }
@@ -554,6 +558,7 @@ namespace AllaLix.BeamChecker
             {
                 Console.WriteLine(ex.Message.ToString());
                 Error = ex.Message;
+                Connection.Close();
             }
 
             return lstRooms;
@@ -593,7 +598,7 @@ namespace AllaLix.BeamChecker
             {
                 string time = "[" + DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ") + "] ";
                 sb.AppendLine(time + msg + "." + exception);
-                File.WriteAllText(projectFilePath + "log.txt", sb.ToString());
+                File.AppendAllText(projectFilePath + "log.txt", sb.ToString());
                 sb.Clear();
             }
             catch (Exception ex)

@@ -156,7 +156,7 @@ namespace AllaLix
                         " FROM DQA3_TREND dqat INNER JOIN DQA3_DATA dqad ON (dqat.DATA_KEY = dqad.DATA_KEY) " +
                         " INNER JOIN DQA3_TEMPLATE dqatpl ON (dqat.SET_KEY = dqatpl.SET_KEY)" +
                         " WHERE dqat.DATETIME <= '" + dtEnd.ToString("dd.MM.yyyy") + " 23:59:59'" +
-                        " AND dqat.DATETIME >= '" + dtStart.ToString("dd.MM.yyyy") + " 00:00:01' " +
+                        " AND dqat.DATETIME >= '" + dtStart.ToString("dd.MM.yyyy") + " 00:00:00' " +
                         " ORDER BY dqat.DATETIME DESC;");
                 }
                 else if (databaseVersion == "01.04.03.00" || databaseVersion == "01.04.04.00")
@@ -180,7 +180,7 @@ namespace AllaLix
                         " FROM DQA3_TREND dqat INNER JOIN DQA3_DATA dqad ON (dqat.DATA_KEY = dqad.DATA_KEY) " +
                         " INNER JOIN DQA3_TEMPLATE dqatpl ON (dqat.SET_KEY = dqatpl.SET_KEY)" +
                         " WHERE dqat.DATETIME <= '" + dtEnd.ToString("dd.MM.yyyy") + " 23:59:59'" +
-                        " AND dqat.DATETIME >= '" + dtStart.ToString("dd.MM.yyyy") + " 00:00:01' " +
+                        " AND dqat.DATETIME >= '" + dtStart.ToString("dd.MM.yyyy") + " 00:00:00' " +
                         " AND dqat.FLAGS != 9 " +
                         " ORDER BY dqat.DATETIME DESC;");
                 }
@@ -461,7 +461,7 @@ namespace AllaLix
                         " FROM DQA3_TREND dqat INNER JOIN DQA3_DATA dqad ON (dqat.DATA_KEY = dqad.DATA_KEY) " +
                         " INNER JOIN DQA3_TEMPLATE dqatpl ON (dqat.SET_KEY = dqatpl.SET_KEY)" +
                         " WHERE dqat.DATETIME <= '" + dtEnd.ToString("dd.MM.yyyy") + " 23:59:59'" +
-                        " AND dqat.DATETIME >= '" + dtStart.ToString("dd.MM.yyyy") + " 00:00:01' " +
+                        " AND dqat.DATETIME >= '" + dtStart.ToString("dd.MM.yyyy") + " 00:00:00' " +
                         " AND dqat.FLAGS != 9 " +
                         " ORDER BY dqat.DATETIME DESC;");
                 }
@@ -677,6 +677,7 @@ namespace AllaLix
                 // Something went wrong while communicating with the database
                 sendError("Error while fetching data from Daily QA3 database", e.ToString());
                 WriteToLog("Error while fetching data from Daily QA3 database", e.ToString());
+                close();
                 return;
             }
             string version = getDatabaseVersion();
@@ -728,7 +729,7 @@ namespace AllaLix
                 Console.WriteLine("SQL Error. Message:");
                 Console.WriteLine(e.Message);
                 Console.WriteLine("");
-                fbReader = null;
+                throw;
             }
             return fbReader;
         }

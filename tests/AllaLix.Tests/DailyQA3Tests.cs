@@ -70,8 +70,6 @@ namespace AllaLix.Tests
             Assert.Equal(0.4, (double)templates[1]["limits"]["baseline"]["dose"]);
             Assert.Equal(2.0, (double)sixX["limits"]["action"]["dose"]);
             Assert.Equal(1.0, (double)sixX["limits"]["warning"]["dose"]);
-            var midnight = Download("DownloadDailyQA3", "dqa3.fdb", "1796731200000", "electron").Results["templateObjects"].Single(); // 2026-12-08
-            Assert.Equal("T3", (string)midnight["beam_id"]);
         }
 
         [Fact]

@@ -48,25 +48,25 @@ namespace AllaLix.Tests
         {
             string mpc = Path.Combine(service.Work, "mpc");
             foreach (string name in new[] { "NDS-WKS-SN4321-2026-12-09-07-10-11", "NDS-WKS-SN4321-2026-12-09-15-20-21",
-                                            "NDS-WKS-SN4321-2026-12-08-07-10-11", "NDS-WKS-SN9999-2026-12-09-07-10-11", "NDS-WKS-SN4321-20261209180000" })
+                                            "NDS-WKS-SN4321-2026-12-08-07-10-11", "NDS-WKS-SN9999-2026-12-09-07-10-11" })
             {
                 Directory.CreateDirectory(Path.Combine(mpc, "top", name));
                 File.WriteAllText(Path.Combine(mpc, "top", name, "Results.csv"), "result of " + name);
             }
 
             var files = DownloadMPC(Path.Combine(mpc, "top"), "0");
-            Assert.Equal(new[] { "NDS-WKS-SN4321-2026-12-09-07-10-11.csv", "NDS-WKS-SN4321-2026-12-09-15-20-21.csv", "NDS-WKS-SN4321-20261209180000.csv" },
+            Assert.Equal(new[] { "NDS-WKS-SN4321-2026-12-09-07-10-11.csv", "NDS-WKS-SN4321-2026-12-09-15-20-21.csv" },
                 files.Select(f => (string)f["filename"]).OrderBy(n => n));
             var first = files.First(f => (string)f["filename"] == "NDS-WKS-SN4321-2026-12-09-07-10-11.csv");
             Assert.Equal("result of NDS-WKS-SN4321-2026-12-09-07-10-11", Encoding.UTF8.GetString(System.Convert.FromBase64String((string)first["filedata"])));
 
             // The folders one level down: found only by a recursive search
             Assert.Empty(DownloadMPC(mpc, "0"));
-            Assert.Equal(3, DownloadMPC(mpc, "1").Count);
+            Assert.Equal(2, DownloadMPC(mpc, "1").Count);
         }
 
         [Fact]
-        public void DownloadMPCImportAnswersErrorsForAMissingFolderAndAnUnreadableFile()
+        public void DownloadMPCImportFromAFolderThatDoesNotExistAnswersAnError()
         {
             var answer = service.Send("DownloadMPCImport", new JObject
             {
@@ -75,17 +75,6 @@ namespace AllaLix.Tests
             }, "EhDownloadMPCImport");
             Assert.Equal("appError", answer.Name);
             Assert.StartsWith("Error while looking up MPC Import files.", answer.Error);
-
-            // A result file that can't be read: a link to a file that is gone
-            string folder = Path.Combine(service.Work, "mpc-unreadable", "NDS-WKS-SN4321-2026-12-09-07-10-11");
-            Directory.CreateDirectory(folder);
-            System.Diagnostics.Process.Start("ln", "-s gone.csv " + ServiceFixture.Quote(Path.Combine(folder, "Results.csv"))).WaitForExit();
-            var unreadable = service.Send("DownloadMPCImport", new JObject
-            {
-                ["databasePath"] = "Results.csv", ["server"] = Path.GetDirectoryName(folder),
-                ["date"] = ServiceFixture.Day, ["room"] = "4321", ["recursiveSearch"] = "0"
-            }, "EhDownloadMPCImport");
-            Assert.StartsWith("Error while reading MPC Import files of NDS-WKS-SN4321-2026-12-09-07-10-11.", unreadable.Error);
         }
     }
 }

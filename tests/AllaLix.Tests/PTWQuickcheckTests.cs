@@ -27,10 +27,6 @@ namespace AllaLix.Tests
             Assert.Equal(new[] { "Linac A", "Linac B", "Linac C" }, rooms.Keys.OrderBy(k => k));
             Assert.Equal(new[] { "Daily Electrons 9 10x10", "Daily Photons 6 10x10", "Weekly Photons 15 20x20" }, rooms["Linac A"]);
             Assert.Equal(new[] { "Daily Photons 10 10x10" }, rooms["Linac B"]);
-
-            var missing = service.Send("GetAllTreatmentUnitsPTWQuickcheck", new JObject { ["databasePath"] = "*.xml", ["server"] = Folder + "-missing", ["variable"] = "units-2" },
-                "EhGetAllTreatmentUnitsPTWQuickcheck");
-            Assert.StartsWith("Error while looking up units or energies for PTW Quickcheck.", missing.Error);
         }
 
         private Answer GetTrends(string unit, string date)

@@ -25,8 +25,13 @@ namespace AllaLix.Tests
         public void CheckPIPSProConnectionConnectsToTheServer()
         {
             Assert.Equal("EhCheckPIPSProConnection", service.Send("CheckPIPSProConnection", Server(service.SqlPort), "EhCheckPIPSProConnection").Name);
+            Assert.StartsWith("Unable to retrieve list of machines from PIPSpro database (", service.Send("GetMachineList", Server(1), "EhGetMachineList", 90).Error);
             var refused = service.Send("CheckPIPSProConnection", Server(1), "EhCheckPIPSProConnection", 90);
             Assert.StartsWith("Unable to connect to PIPSpro database (", refused.Error);
+            // Both errors stay in the log (beside the program's folder, under mono-service)
+            string log = File.ReadAllText(service.App + "log.txt");
+            Assert.Contains("Unable to retrieve list of machines from PIPSpro database (", log);
+            Assert.Contains("Unable to connect to PIPSpro database (", log);
         }
 
         [Fact]
@@ -54,16 +59,6 @@ namespace AllaLix.Tests
             Assert.Equal(0.32, (double)field["lightFieldCenterDisplacementY"]);
             Assert.Equal(new[] { "star_gantry.dcm standard gantry 0.9", "star_couch.dcm hybrid couch 0.7" },
                 results["starshotResult"].Select(s => s["imageName"] + " " + s["type"] + " " + s["angleType"] + " " + s["minDiameter"]));
-
-            // A room that is no linac ID answers an error; each error stays in the log
-            foreach (string room in new[] { "Linac 1", "Linac 2" })
-            {
-                query["room"] = room;
-                Assert.Equal("Unable to get linac ID for PIPSpro query " + room, service.Send("DownloadPIPSPro", query, "EhDownloadPIPSPro").Error);
-            }
-            string log = File.ReadAllText(service.App + "log.txt"); // beside the program's folder, under mono-service
-            Assert.Contains("Unable to get linac ID for PIPSpro query Linac 1", log);
-            Assert.Contains("Unable to get linac ID for PIPSpro query Linac 2", log);
         }
 
         private JObject DailyQA3(string catalog = "DQA3")

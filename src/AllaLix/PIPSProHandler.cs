@@ -40,7 +40,6 @@ namespace AllaLix.PIPSpro
             }
             catch (Exception)
             {
-                linacID = -1;
                 Console.WriteLine("Error: Unable to get linac ID for PIPSpro query " + room);
                 sendError("Unable to get linac ID for PIPSpro query " + room, "");
                 return;

@@ -118,6 +118,7 @@ namespace AllaLix
                     // Grab first (and should be only) row
                     fbReader3.Read();
                     databaseVersion = fbReader3.GetString(0);
+                    fbReader3.Close();
                 }
 
                 FbDataReader fbReader2 = executeDBCommand(" SELECT BEAMTYPE, BEAMENERGY, SET_KEY, TREE_NAME FROM DQA3_TEMPLATE WHERE ACTIVE_TEMPLATE = 'Y';");
@@ -137,6 +138,7 @@ namespace AllaLix
                         }
                     }
                 }
+                fbReader2.Close();
 
                 // Query data from the database using the relevant query
                 // Create FbDataReader object
@@ -347,6 +349,7 @@ namespace AllaLix
                             response.templateObjects.Add(templateObject);
                         }
                     }
+                    fbReader.Close();
                     if (!foundMeasurement)
                     {
                         sendError("No matching measurements found", "");
@@ -418,6 +421,7 @@ namespace AllaLix
                     // Grab first (and should be only) row
                     fbReader3.Read();
                     databaseVersion = fbReader3.GetString(0);
+                    fbReader3.Close();
                 }
 
                 FbDataReader fbReader2 = executeDBCommand(" SELECT BEAMTYPE, BEAMENERGY, SET_KEY, TREE_NAME FROM DQA3_TEMPLATE WHERE ACTIVE_TEMPLATE = 'Y';");
@@ -437,6 +441,7 @@ namespace AllaLix
                         }
                     }
                 }
+                fbReader2.Close();
 
                 // Query data from the database using the relevant query
                 // Create FbDataReader object
@@ -611,6 +616,7 @@ namespace AllaLix
                             response.templateObjects.Add(templateObject);
                         }
                     }
+                    fbReader.Close();
                     if (!foundMeasurement)
                     {
                         sendError("No matching measurements found", "");
@@ -671,6 +677,7 @@ namespace AllaLix
                     template.label = label;
                     response.templates.Add(template);
                 }
+                fbReader.Close();
             }
             catch (Exception e)
             {
@@ -698,6 +705,7 @@ namespace AllaLix
                     // Grab first (and should be only) row
                     fbReader.Read();
                     version = fbReader.GetString(0);
+                    fbReader.Close();
                 }
                 return version;
             } catch (Exception)

@@ -111,23 +111,23 @@ namespace AllaLix
                 FbDataReader fbReader = null;
 
                 // Query the indivudal energies
-                FbDataReader fbReader3 = executeDBCommand(" SELECT am.DB_VERSION FROM ATLAS_MASTER am ORDER BY am.DATETIME DESC;");
+                FbDataReader versionReader = executeDBCommand(" SELECT am.DB_VERSION FROM ATLAS_MASTER am ORDER BY am.DATETIME DESC;");
                 string databaseVersion = "";
-                if (fbReader3 != null)
+                if (versionReader != null)
                 {
                     // Grab first (and should be only) row
-                    fbReader3.Read();
-                    databaseVersion = fbReader3.GetString(0);
-                    fbReader3.Close();
+                    versionReader.Read();
+                    databaseVersion = versionReader.GetString(0);
+                    versionReader.Close();
                 }
 
-                FbDataReader fbReader2 = executeDBCommand(" SELECT BEAMTYPE, BEAMENERGY, SET_KEY, TREE_NAME FROM DQA3_TEMPLATE WHERE ACTIVE_TEMPLATE = 'Y';");
-                while (fbReader2.Read())
+                FbDataReader templateReader = executeDBCommand(" SELECT BEAMTYPE, BEAMENERGY, SET_KEY, TREE_NAME FROM DQA3_TEMPLATE WHERE ACTIVE_TEMPLATE = 'Y';");
+                while (templateReader.Read())
                 {
-                    currentBeamType = fbReader2.GetString(0).ToLower();
-                    currentBeamEnergy = fbReader2.GetString(1);
-                    currentTemplateKey = fbReader2.GetString(2);
-                    label = fbReader2.GetString(3);
+                    currentBeamType = templateReader.GetString(0).ToLower();
+                    currentBeamEnergy = templateReader.GetString(1);
+                    currentTemplateKey = templateReader.GetString(2);
+                    label = templateReader.GetString(3);
                     if (currentBeamType == radiationType || (currentBeamType == "fff" && radiationType == "photon"))
                     {
                         currentEnergyKey = currentBeamType + "_" + currentBeamEnergy;
@@ -138,7 +138,7 @@ namespace AllaLix
                         }
                     }
                 }
-                fbReader2.Close();
+                templateReader.Close();
 
                 // Query data from the database using the relevant query
                 // Create FbDataReader object
@@ -414,23 +414,23 @@ namespace AllaLix
                 FbDataReader fbReader = null;
 
                 // Query the indivudal energies
-                FbDataReader fbReader3 = executeDBCommand(" SELECT am.DB_VERSION FROM ATLAS_MASTER am ORDER BY am.DATETIME DESC;");
+                FbDataReader versionReader = executeDBCommand(" SELECT am.DB_VERSION FROM ATLAS_MASTER am ORDER BY am.DATETIME DESC;");
                 string databaseVersion = "";
-                if (fbReader3 != null)
+                if (versionReader != null)
                 {
                     // Grab first (and should be only) row
-                    fbReader3.Read();
-                    databaseVersion = fbReader3.GetString(0);
-                    fbReader3.Close();
+                    versionReader.Read();
+                    databaseVersion = versionReader.GetString(0);
+                    versionReader.Close();
                 }
 
-                FbDataReader fbReader2 = executeDBCommand(" SELECT BEAMTYPE, BEAMENERGY, SET_KEY, TREE_NAME FROM DQA3_TEMPLATE WHERE ACTIVE_TEMPLATE = 'Y';");
-                while (fbReader2.Read())
+                FbDataReader templateReader = executeDBCommand(" SELECT BEAMTYPE, BEAMENERGY, SET_KEY, TREE_NAME FROM DQA3_TEMPLATE WHERE ACTIVE_TEMPLATE = 'Y';");
+                while (templateReader.Read())
                 {
-                    currentBeamType = fbReader2.GetString(0).ToLower();
-                    currentBeamEnergy = fbReader2.GetString(1);
-                    currentTemplateKey = fbReader2.GetString(2);
-                    label = fbReader2.GetString(3);
+                    currentBeamType = templateReader.GetString(0).ToLower();
+                    currentBeamEnergy = templateReader.GetString(1);
+                    currentTemplateKey = templateReader.GetString(2);
+                    label = templateReader.GetString(3);
                     if (currentBeamType == radiationType || (currentBeamType == "fff" && radiationType == "photon"))
                     {
                         currentEnergyKey = currentBeamType + "_" + currentBeamEnergy;
@@ -441,7 +441,7 @@ namespace AllaLix
                         }
                     }
                 }
-                fbReader2.Close();
+                templateReader.Close();
 
                 // Query data from the database using the relevant query
                 // Create FbDataReader object

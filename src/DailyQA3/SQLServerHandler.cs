@@ -162,13 +162,13 @@ namespace AllaLix.DailyQA3
 
                 string existingKeyTemplate = "";
 
-                using (SqlConnection conn2 = new SqlConnection(ConnectionParam))
+                using (SqlConnection conn = new SqlConnection(ConnectionParam))
                 {
-                    conn2.Open();
+                    conn.Open();
 
                     SqlCommand command = new SqlCommand("SELECT BEAMTYPE, BEAMENERGY, SET_KEY, TREE_NAME " +
                         "FROM DQA3_TEMPLATE " +
-                        "WHERE ACTIVE_TEMPLATE = 'Y'", conn2);
+                        "WHERE ACTIVE_TEMPLATE = 'Y'", conn);
 
                     using (SqlDataReader reader = command.ExecuteReader())
                     {
@@ -211,7 +211,7 @@ namespace AllaLix.DailyQA3
                         "AND dqat.DATETIME >= @StartDate " +
                         " ORDER BY dqat.DATETIME DESC; ";
 
-                    command = new SqlCommand(trendQuery, conn2);
+                    command = new SqlCommand(trendQuery, conn);
                     command.Parameters.Add(new SqlParameter("EndDate", end));
                     command.Parameters.Add(new SqlParameter("StartDate", start));
                     bool foundRecords = false;
@@ -290,21 +290,21 @@ namespace AllaLix.DailyQA3
                                 baseObject.ysize = ConvertValueToDoubleOrNull(reader[28].ToString());
                                 baseObject.yshift = ConvertValueToDoubleOrNull(reader[29].ToString());
 
-                                string baselineMode45 = reader[46].ToString();
-                                string newBaselineModel45 = baselineMode;
+                                string setBaselineMode = reader[46].ToString();
+                                string localBaselineMode = baselineMode;
                                 if (baselineMode == "2")
                                 {
-                                    if (baselineMode45 == "A")
+                                    if (setBaselineMode == "A")
                                     {
-                                        newBaselineModel45 = "1";
-                                    } else if (baselineMode45 == "R")
+                                        localBaselineMode = "1";
+                                    } else if (setBaselineMode == "R")
                                     {
-                                        newBaselineModel45 = "0";
+                                        localBaselineMode = "0";
                                     }
                                 }
 
-                                baseObject.baselineMode = newBaselineModel45;
-                                if (newBaselineModel45 == "1")
+                                baseObject.baselineMode = localBaselineMode;
+                                if (localBaselineMode == "1")
                                 {
                                     baseObject.dose = ConvertValueToDoubleOrNull(reader[47].ToString());
                                     baseObject.symmetry_axial = ConvertValueToDoubleOrNull(reader[48].ToString());
@@ -404,13 +404,13 @@ namespace AllaLix.DailyQA3
 
                 string existingKeyTemplate = "";
 
-                using (SqlConnection conn2 = new SqlConnection(ConnectionParam))
+                using (SqlConnection conn = new SqlConnection(ConnectionParam))
                 {
-                    conn2.Open();
+                    conn.Open();
 
                     SqlCommand command = new SqlCommand("SELECT BEAMTYPE, BEAMENERGY, SET_KEY, TREE_NAME " +
                         "FROM DQA3_TEMPLATE " +
-                        "WHERE ACTIVE_TEMPLATE = 'Y'", conn2);
+                        "WHERE ACTIVE_TEMPLATE = 'Y'", conn);
 
                     using (SqlDataReader reader = command.ExecuteReader())
                     {
@@ -453,7 +453,7 @@ namespace AllaLix.DailyQA3
                         "AND dqat.DATETIME >= @StartDate " +
                         " ORDER BY dqat.DATETIME DESC; ";
 
-                    command = new SqlCommand(trendQuery, conn2);
+                    command = new SqlCommand(trendQuery, conn);
                     command.Parameters.Add(new SqlParameter("EndDate", end));
                     command.Parameters.Add(new SqlParameter("StartDate", start));
                     bool foundRecords = false;

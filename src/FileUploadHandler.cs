@@ -64,7 +64,7 @@ namespace AllaLix
             {
                 option = SearchOption.TopDirectoryOnly;
             }
-            var right_listofFiles = new List<string>();
+            var matchingFiles = new List<string>();
 
             var dir = new DirectoryInfo(directory);
 
@@ -83,11 +83,10 @@ namespace AllaLix
                 var MatchesDateFilter = testDate.Date <= RALNOVODatePlusDaysAfter && testDate >= RALNOVODateMinusDaysBefore;
 
                 if (MatchesDateFilter || !matchOnQADate)
-                    right_listofFiles.Add(file.FullName);
+                    matchingFiles.Add(file.FullName);
             }
 
-            var res_array = right_listofFiles.ToArray();
-            return res_array;
+            return matchingFiles.ToArray();
         }
 
         public static List<string> getFilteredFiles(Filter filter, string DateString, bool matchOnQADate)
@@ -158,8 +157,7 @@ namespace AllaLix
 
         public static FilterContainer convertJsonToFilterObject(string jsonInput)
         {
-            FilterContainer dso = JsonConvert.DeserializeObject<FilterContainer>(jsonInput);
-            return dso;
+            return JsonConvert.DeserializeObject<FilterContainer>(jsonInput);
         }
 
 

@@ -60,13 +60,13 @@ namespace AllaLix
 
                             if (foldersSn == serialNumber)
                             {
-                                foreach (var tF in dir.EnumerateFiles(resultFileName,SearchOption.TopDirectoryOnly))
+                                foreach (var resultFile in dir.EnumerateFiles(resultFileName,SearchOption.TopDirectoryOnly))
                                 {
                                     // put in a wrapper class
-                                    SerializedFile test = SerializeFile(tF);
+                                    SerializedFile serializedFile = SerializeFile(resultFile);
 
                                     // add to list
-                                    serializedFiles.Add(test);
+                                    serializedFiles.Add(serializedFile);
                                 }
                             }
                         }                        
@@ -77,8 +77,7 @@ namespace AllaLix
                     }
                 }
                 //serialize the final object
-                string taggedParentFolders = JsonConvert.SerializeObject(serializedFiles, Formatting.Indented);
-                return taggedParentFolders;
+                return JsonConvert.SerializeObject(serializedFiles, Formatting.Indented);
             }
             catch (Exception ex)
             {

@@ -296,8 +296,8 @@ namespace AllaLix
                 var jsonData = Newtonsoft.Json.Linq.JObject.Parse(data.GetValue(0).ToString());
                 var socketId = jsonData.GetValue("socket").ToString();
                 var serialPort = jsonData.GetValue("serialPort").ToString();
-                var varFlukeHandler = new FlukeHandler("COM" + serialPort, socket, socketId);
-                varFlukeHandler.CheckConnection();
+                var flukeHandler = new FlukeHandler("COM" + serialPort, socket, socketId);
+                flukeHandler.CheckConnection();
             });
 
             //Download from Fluke
@@ -307,8 +307,8 @@ namespace AllaLix
                 var jsonData = Newtonsoft.Json.Linq.JObject.Parse(data.GetValue(0).ToString());
                 var socketId = jsonData.GetValue("socket").ToString();
                 var serialPort = jsonData.GetValue("serialPort").ToString();
-                var varFlukeHandler = new FlukeHandler("COM" + serialPort, socket, socketId);
-                varFlukeHandler.GetResults("DownloadFluke");
+                var flukeHandler = new FlukeHandler("COM" + serialPort, socket, socketId);
+                flukeHandler.GetResults("DownloadFluke");
             });
 
             //Download From Fluke Reset
@@ -318,8 +318,8 @@ namespace AllaLix
                 var jsonData = Newtonsoft.Json.Linq.JObject.Parse(data.GetValue(0).ToString());
                 var socketId = jsonData.GetValue("socket").ToString();
                 var serialPort = jsonData.GetValue("serialPort").ToString();
-                var varFlukeHandler = new FlukeHandler("COM" + serialPort, socket, socketId);
-                varFlukeHandler.GetResults("Reset");
+                var flukeHandler = new FlukeHandler("COM" + serialPort, socket, socketId);
+                flukeHandler.GetResults("Reset");
             });
 
             /**********************************************************

@@ -385,7 +385,6 @@ namespace AllaLix.BeamChecker
 
         public List<Room> getRoomsAndEnergies(string device)
         {
-            StringBuilder jsonResponse = new StringBuilder();
             List<Room> lstRooms = new List<Room>();
             string columns = " BeamChecker.ID, BeamChecker.QABC_ID, Room.ID, Room.ROOM_ID, Room.ROOM_NAME, Energies.ID, Energies.ROOM_ID, Energies.BEAMTYPE, Energies.BEAMENERGY ";
 
@@ -473,7 +472,6 @@ namespace AllaLix.BeamChecker
 
         public List<Room> getDynamicDeliveryRooms(string device)
         {
-            StringBuilder jsonResponse = new StringBuilder();
             List<Room> lstRooms = new List<Room>();
             string columns = " BeamChecker.ID, BeamChecker.QABC_ID, Room.ID, Room.ROOM_ID, Room.ROOM_NAME, Energies.ID, Energies.ROOM_ID, Energies.BEAMTYPE, Energies.BEAMENERGY, BaseLines.DESCRIPTION ";
             string query = "SELECT " + columns + " FROM ((Energies "

@@ -27,17 +27,17 @@ namespace AllaLix
         public List<SerializedFileWithTags> getFilesFromFilter(string jsonInput, string DateString)
         {
             FilterContainer json = convertJsonToFilterObject(jsonInput);
-            List<SerializedFileWithTags> serializedFSFList = new List<SerializedFileWithTags>();
+            List<SerializedFileWithTags> serializedFiles = new List<SerializedFileWithTags>();
             foreach (Filter filter in json.filters)
             {
                 if (filter.active)
                 {
                     List<String> filteredFiles = getFilteredFiles(filter, DateString, filter.matchDateFilter);
                     List<SerializedFileWithTags> serialized = SerializeFileList(filteredFiles, filter);
-                    serialized.ForEach(item => serializedFSFList.Add(item));
+                    serialized.ForEach(item => serializedFiles.Add(item));
                 }
             }
-            return serializedFSFList;
+            return serializedFiles;
         }
 
 
